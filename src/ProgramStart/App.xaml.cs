@@ -583,7 +583,7 @@ namespace LicenseUserSide
         {
             ClearMemory();
 
-            FormLicenseAgreement userActivationForm = new FormLicenseAgreement();
+            FormLicenseFileLoader userActivationForm = new FormLicenseFileLoader(Assembly.GetExecutingAssembly().GetName().Name);
 
             LicenseUserSide.App app = new LicenseUserSide.App();
             app.Run(userActivationForm);
