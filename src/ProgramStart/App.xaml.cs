@@ -164,7 +164,8 @@ namespace LicenseUserSide
 
             var updatingRequestTasker = Task
                 .Factory
-                .StartNew(async () => await SendUpdatingRequest(updatingHostAddressFileName, licenseInfo));
+                .StartNew(async () => await SendUpdatingRequest(updatingHostAddressFileName, licenseInfo))
+                .Unwrap();
 
             updatingRequestTasker.Wait();
 
