@@ -485,8 +485,8 @@ namespace LicenseUserSide
                     }
                     else
                     {
-                        string existHash = UserLicense.CryproServices.MD5Provider.GetMD5HashString(destinationFileName);
-                        string updateHash = UserLicense.CryproServices.MD5Provider.GetMD5HashString(fileContainer.GetFileData(fileModel.FileName));
+                        string existHash = MD5Provider.GetMD5HashString(destinationFileName);
+                        string updateHash = MD5Provider.GetMD5HashString(fileContainer.GetFileData(fileModel.FileName));
 
                         if (existHash == updateHash) //Проверка 3 - если MD5-хэш различается - значит надо переписать
                             continue;

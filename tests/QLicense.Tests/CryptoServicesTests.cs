@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using QLicense.CryproServices;
-using UserLicense.CryproServices;
 using Xunit;
 
 namespace QLicense.Tests

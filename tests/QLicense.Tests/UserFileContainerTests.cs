@@ -3,7 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using QLicense.Models;
-using UserLicense.CryproServices;
+using QLicense.CryproServices;
 using Xunit;
 
 namespace QLicense.Tests

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 
-namespace UserLicense.CryproServices
+namespace QLicense.CryproServices
 {
     /// <summary>
     /// Хэш MD5 файлов и данных (строка hex в нижнем регистре)
