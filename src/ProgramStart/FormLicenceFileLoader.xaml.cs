@@ -30,7 +30,7 @@ namespace LicenseUserSide
         private readonly RSA userIndividualRSA;
         
         /// <summary>
-        /// Конструктор - нициализация формы
+        /// Конструктор - инициализация формы
         /// </summary>
         /// <param name="applicationName">Шифр программы, для которой необходимо проверить лицензию</param>
         public FormLicenseFileLoader(string applicationName)

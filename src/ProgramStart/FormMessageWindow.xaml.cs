@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace LicenseUserSide
 {
     /// <summary>
-    /// FormMessageWindow.xaml에 대한 상호 작용 논리
+    /// Логика взаимодействия для FormMessageWindow.xaml
     /// </summary>
     public partial class FormMessageWindow : Window
     {
