@@ -54,8 +54,8 @@ namespace LicenseUserSide
             updatingHostAddressFileName = System.IO.Path.Combine(workDirectory, "updatehost.info");
             errorLogFile = System.IO.Path.Combine(workDirectory, "log.txt");
 
-            string programFilesDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-            string programDataDirectory = System.IO.Path.Combine(programFilesDir, "Isc");
+            string applicationDataDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+            string programDataDirectory = System.IO.Path.Combine(applicationDataDirectory, "Isc");
             keyFileName = System.IO.Path.Combine(programDataDirectory, "mxKey");
             licenseLevelFile = System.IO.Path.Combine(programDataDirectory, "isc.dat");
             #endregion

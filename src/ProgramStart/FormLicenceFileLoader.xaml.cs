@@ -37,8 +37,8 @@ namespace LicenseUserSide
         {
             InitializeComponent();
             this.applicationName = applicationName;
-            string programFilesDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-            programDataDirectory = System.IO.Path.Combine(programFilesDir, "Isc");
+            string applicationDataDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+            programDataDirectory = System.IO.Path.Combine(applicationDataDirectory, "Isc");
             if (!Directory.Exists(programDataDirectory))
             {
                 Directory.CreateDirectory(programDataDirectory);
